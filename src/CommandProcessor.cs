@@ -75,9 +75,7 @@ namespace Talmedor.ShutdownAgent
             }
             catch(KeyNotFoundException)
             {
-                // args is an array, so this prints its type name rather than the words the user
-                // typed.
-                Console.WriteLine("Unrecognized command: {0}", args);
+                Console.WriteLine("Unrecognized command: {0}", args[0]);
 				help(null);
                 status = false;
             }

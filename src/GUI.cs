@@ -132,7 +132,7 @@ namespace Talmedor.ShutdownAgent
                 if (MessageBox.Show("Cancel shutdown pending?", "Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes)
                 {
                     ServiceController ctrl = new ServiceController(Program.ServiceName);
-                    ctrl.ExecuteCommand((int)CommandType.COMMAND_TYPE_CANCEL_SHUTDOWN_PENDING);
+                    ctrl.ExecuteCommand((int)ShutdownAgentService.ServiceCommands.CancelShutdownPending);
                 }
             }
             else
