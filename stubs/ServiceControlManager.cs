@@ -30,6 +30,7 @@ namespace Talmedor.Stubs
         {
             serviceFile = Path.GetFullPath(args[0]);
             TcpListener listener = new TcpListener(IPAddress.Loopback, Port);
+            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
             // As a service whose start type is Automatic.
             Console.WriteLine(Answer("start"));
@@ -123,7 +124,7 @@ namespace Talmedor.Stubs
                 }
                 catch (Exception ex)
                 {
-                    return "ERROR " + ex.Message;
+                    return "ERROR " + ex.GetBaseException().Message;
                 }
             }
         }

@@ -18,6 +18,7 @@
 #include <strings.h>
 #include <fcntl.h>
 #include <unistd.h>
+#include <linux/close_range.h>
 #include <sys/socket.h>
 #include <sys/stat.h>
 #include <sys/un.h>
@@ -262,6 +263,8 @@ BOOL CreateProcessAsUser(HANDLE token, const char *applicationName, const char *
             if (fork() == 0)
             {
                 setsid();
+                /* Handles are not inherited, as bInheritHandles is FALSE in every call. */
+                close_range(3, ~0U, CLOSE_RANGE_CLOEXEC);
                 execvp(run[0], run);
                 error = errno;
                 if (write(report[1], &error, sizeof error) < 0) _exit(126);
