@@ -30,22 +30,23 @@ namespace Talmedor.ShutdownAgent
 
         public bool start(string[] args)
         {
-            try
-            {
-                StartService();
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine(ex.Message);
-            }
-            return true;
+            return Control(StartService);
         }
 
         public bool stop(string[] args)
         {
+            return Control(StopService);
+        }
+
+        /// <summary>
+        /// Runs the service control and tells why it failed, if it did; the command itself was
+        /// complete either way.
+        /// </summary>
+        static bool Control(Action serviceControl)
+        {
             try
             {
-                StopService();
+                serviceControl();
             }
             catch (Exception ex)
             {
