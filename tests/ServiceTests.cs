@@ -61,12 +61,13 @@ namespace Talmedor.ShutdownAgent.Tests
         [Fact]
         public void CancelShutdownPendingStopsTheCountdown()
         {
-            Assert.Equal("OK", Host.Send(port, "1060002" + Program.SHUTDOWN_GUID));
+            Assert.Equal("OK", Host.Send(port, "1060005" + Program.SHUTDOWN_GUID));
+            // The answer comes before the datagram is handled; the notice comes after the countdown starts.
+            Assert.True(Host.WaitFor(() => Host.Read(log).Contains("AC power fail."), 4));
 
             new ServiceController(Program.ServiceName).ExecuteCommand((int)ShutdownAgentService.ServiceCommands.CancelShutdownPending);
 
-            Assert.False(Host.WaitFor(() => Host.Read(log).Contains("ExitWindowsEx"), 4));
-            Assert.Contains("AC power fail.", Host.Read(log));
+            Assert.False(Host.WaitFor(() => Host.Read(log).Contains("ExitWindowsEx"), 7));
         }
     }
 }
