@@ -2,13 +2,15 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.ServiceProcess;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace Talmedor.ShutdownAgent.Tests
 {
     /// <summary>
-    /// The service as the Service Control Manager stand-in runs it, and the commands that the
-    /// tray program sends to it.
+    /// The service as the Service Control Manager stand-in runs it, the commands that the tray
+    /// program sends to it, and the tray program while it runs.
     /// </summary>
     public class ServiceTests : IDisposable
     {
@@ -35,7 +37,8 @@ namespace Talmedor.ShutdownAgent.Tests
         {
             try
             {
-                Commands.StopService();
+                // The console's stop, which only says so when a test has stopped the service already.
+                new Commands().PrepareCommand("stop");
             }
             finally
             {
@@ -68,6 +71,27 @@ namespace Talmedor.ShutdownAgent.Tests
             new ServiceController(Program.ServiceName).ExecuteCommand((int)ShutdownAgentService.ServiceCommands.CancelShutdownPending);
 
             Assert.False(Host.WaitFor(() => Host.Read(log).Contains("ExitWindowsEx"), 7));
+        }
+
+        /// <summary>
+        /// The tray program as started with the argument GUI. It is started while the service
+        /// runs, because under Mono a balloon shown from two threads at once can hang both, as the
+        /// "Service stoped" one would with the event's; the test waits for it to end, so that its
+        /// tray icon is gone before the process ends.
+        /// </summary>
+        [Fact]
+        public void TrayProgramShowsEventsUntilTheServiceStops()
+        {
+            Thread gui = new Thread(GUI.Start) { IsBackground = true };
+            gui.Start();
+            Assert.True(Host.WaitFor(() => GUI.MessagesForm != null, 5));
+
+            Assert.True(NamedPipeServer.Send(Application.ProductName + Process.GetCurrentProcess().SessionId, "event", new[] { "127.0.0.1", "Battery test" }));
+
+            Assert.True(Host.WaitFor(() => GUI.ToolStripItemMessages.Enabled, 5));
+            Assert.Contains("from 127.0.0.1: \"Battery test\"", GUI.MessagesForm.Controls[0].Text);
+            new Commands().PrepareCommand("stop");
+            Assert.True(gui.Join(10000));
         }
     }
 }
