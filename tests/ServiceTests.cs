@@ -35,18 +35,12 @@ namespace Talmedor.ShutdownAgent.Tests
 
         public void Dispose()
         {
-            try
-            {
-                // The console's stop, which only says so when a test has stopped the service already.
-                new Commands().PrepareCommand("stop");
-            }
-            finally
-            {
-                serviceControlManager.Kill();
-                serviceControlManager.WaitForExit();
-                if (savedSettings != null) File.WriteAllBytes(settingsFile, savedSettings);
-                else File.Delete(settingsFile);
-            }
+            // The console's stop, which only says so when a test has stopped the service already.
+            new Commands().PrepareCommand("stop");
+            serviceControlManager.Kill();
+            serviceControlManager.WaitForExit();
+            if (savedSettings != null) File.WriteAllBytes(settingsFile, savedSettings);
+            else File.Delete(settingsFile);
         }
 
         [Fact]
