@@ -131,8 +131,8 @@ namespace Talmedor.ShutdownAgent
             {
                 if (MessageBox.Show("Cancel shutdown pending?", "Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes)
                 {
-                    ServiceController ctrl = new ServiceController(Program.ServiceName);
-                    ctrl.ExecuteCommand((int)ShutdownAgentService.ServiceCommands.CancelShutdownPending);
+                    using (ServiceController ctrl = new ServiceController(Program.ServiceName))
+                        ctrl.ExecuteCommand((int)ShutdownAgentService.ServiceCommands.CancelShutdownPending);
                 }
             }
             else

@@ -20,6 +20,10 @@ namespace Talmedor.ShutdownAgent
         static object lockPipe = new object();
         System.Threading.Thread listenerThread;
         IntPtr pipe = IntPtr.Zero;
+        /// <summary>
+        /// The tray program's UI thread, which creates the server.
+        /// </summary>
+        System.Threading.SynchronizationContext context = System.Threading.SynchronizationContext.Current;
 
         #endregion
         #region Consructor
@@ -33,11 +37,11 @@ namespace Talmedor.ShutdownAgent
             catch (Exception ex)
             {
                 Trace.TraceError(ex.Message);
-                Application.Exit();
+                // Application.Exit has no effect before the message loop runs, so it is posted to
+                // the loop.
+                context.Post(delegate { Application.Exit(); }, null);
+                return;
             }
-            // The thread starts even when Create threw, because Application.Exit only posts the
-            // exit; the listener then runs on a zero handle and its errors end up in the trace
-            // log.
             listenerThread = new System.Threading.Thread(PipeListener);
             listenerThread.Name = "Pipe Listener Thread";
             // A background thread does not keep the process alive once the UI has exited.
@@ -71,15 +75,20 @@ namespace Talmedor.ShutdownAgent
                 try
                 {
                     NamedPipes.NamedPipe.Connect(pipe);
-                    string header;
-                    string[] data;
-                    if (Receive(out header, out data))
+                    try
                     {
-                        PrepareReceivedMessage(header, data);
+                        string header;
+                        string[] data;
+                        if (Receive(out header, out data))
+                        {
+                            PrepareReceivedMessage(header, data);
+                        }
                     }
-                    // Disconnect is needed before the next Connect can accept another client; if
-                    // anything above throws, this is skipped.
-                    NamedPipes.NamedPipe.Disconnect(pipe);
+                    finally
+                    {
+                        // Disconnect is needed before the next Connect can accept another client.
+                        NamedPipes.NamedPipe.Disconnect(pipe);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -102,10 +111,10 @@ namespace Talmedor.ShutdownAgent
             // Lock
             lock (lockPipe)
             {
+                IntPtr pipe = IntPtr.Zero;
                 try
                 {
-                    // The pipe opened here is never closed in this method.
-                    IntPtr pipe = NamedPipes.NamedPipe.ConnectToPipe(pipeName);
+                    pipe = NamedPipes.NamedPipe.ConnectToPipe(pipeName);
                     NamedPipes.NamedPipe.Write(pipe, header);
                     if(data != null)
                         foreach (string s in data)
@@ -121,6 +130,10 @@ namespace Talmedor.ShutdownAgent
                 {
                     Trace.TraceError(string.Format("Error occurred during pipe communication. Pipe name: {0}", pipeName));
                     return false;
+                }
+                finally
+                {
+                    if (pipe != IntPtr.Zero) NamedPipes.NamedPipe.Close(pipe);
                 }
             }
         }
@@ -167,7 +180,7 @@ namespace Talmedor.ShutdownAgent
                 case "event":
                     GUI.NotifyIcon.ShowBalloonTip(0, "New event", data[0] + '\r' + data[1], ToolTipIcon.Warning);
                     GUI.MessagesForm.AddMessage(string.Format("[{0}] from {1}: \"{2}\"", DateTime.Now, data[0], data[1]));
-                    GUI.ToolStripItemMessages.Enabled = true;
+                    context.Send(delegate { GUI.ToolStripItemMessages.Enabled = true; }, null);
                     // The Tag records what a balloon click should open; other code reads it as a
                     // plain string.
                     GUI.NotifyIcon.Tag = "Messages view";
@@ -235,7 +248,7 @@ namespace Talmedor.ShutdownAgent
                     if (string.IsNullOrEmpty(header)) header = "Incorrent message received";
                     GUI.NotifyIcon.ShowBalloonTip(0, Application.ProductName, header, ToolTipIcon.Info);
                     GUI.MessagesForm.AddMessage(header);
-                    GUI.ToolStripItemMessages.Enabled = true;
+                    context.Send(delegate { GUI.ToolStripItemMessages.Enabled = true; }, null);
                     GUI.NotifyIcon.Tag = "Messages view";
                     break;
             }

@@ -64,7 +64,7 @@ namespace Talmedor.ShutdownAgent
             do
             {
                 Console.Write(Application.ProductName+ ">");
-                command = Console.ReadLine();
+                command = Console.ReadLine() ?? "exit";
                 if (command.Trim().Length > 0)
                 {
                     commands.PrepareCommand(command);

@@ -15,6 +15,7 @@ namespace Talmedor.ShutdownAgent
         private Socket socket;
         private Thread receiverThread;
         private Thread shutdownPendingThread;
+        private object lockShutdownPending = new object();
 
         public UDPServer(int port)
         {                        
@@ -151,9 +152,9 @@ namespace Talmedor.ShutdownAgent
                     }
                     TerminalServices.SendMessageToAllSessions(".", title, text, style, shutdownDelay);
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    Trace.TraceError(ex.Message);
                 }
             }
             else
@@ -165,19 +166,25 @@ namespace Talmedor.ShutdownAgent
 
         private void StartShutdownPending(string message, int shutdownDelay)
         {
-            CancelShutdownPending();
-            shutdownPendingThread = new Thread(new ParameterizedThreadStart(ShutdownPending));
-            shutdownPendingThread.IsBackground = true;
-            shutdownPendingThread.Start(new string[] { message, shutdownDelay.ToString() });
+            lock (lockShutdownPending)
+            {
+                CancelShutdownPending();
+                shutdownPendingThread = new Thread(new ParameterizedThreadStart(ShutdownPending));
+                shutdownPendingThread.IsBackground = true;
+                shutdownPendingThread.Start(new string[] { message, shutdownDelay.ToString() });
+            }
         }
 
         public void CancelShutdownPending()
         {
-            if (shutdownPendingThread != null)
+            lock (lockShutdownPending)
             {
-                shutdownPendingThread.Abort();
-                shutdownPendingThread.Join();
-                shutdownPendingThread = null;
+                if (shutdownPendingThread != null)
+                {
+                    shutdownPendingThread.Abort();
+                    shutdownPendingThread.Join();
+                    shutdownPendingThread = null;
+                }
             }
         }
 

@@ -8,7 +8,7 @@ using System.Threading;
 
 namespace System.ServiceProcess
 {
-    public class ServiceController
+    public class ServiceController : ComponentModel.Component
     {
         /// <summary>
         /// The port that the Service Control Manager stand-in listens on.

@@ -128,6 +128,12 @@ HANDLE CreateNamedPipe(const char *name, DWORD openMode, DWORD pipeMode, DWORD m
 BOOL ConnectNamedPipe(HANDLE pipe, void *overlapped)
 {
     struct handle *h = pipe;
+    /* As on Windows, an instance takes no other client before DisconnectNamedPipe. */
+    if (h->connection >= 0)
+    {
+        errno = EISCONN;
+        return 0;
+    }
     /* No retry on EINTR: Mono interrupts a blocking call so that the thread can end. */
     int connection = accept4(h->listener, NULL, NULL, SOCK_CLOEXEC);
     if (connection < 0) return 0;

@@ -80,7 +80,10 @@ namespace Talmedor.ShutdownAgent.Tests
             gui.Start();
             Assert.True(Host.WaitFor(() => GUI.MessagesForm != null, 5));
 
-            Assert.True(NamedPipeServer.Send(Application.ProductName + Process.GetCurrentProcess().SessionId, "event", new[] { "127.0.0.1", "Battery test" }));
+            string pipeName = Application.ProductName + Process.GetCurrentProcess().SessionId;
+            // A message that its handler fails on must not keep the next one out.
+            Assert.True(NamedPipeServer.Send(pipeName, "On battery", null));
+            Assert.True(NamedPipeServer.Send(pipeName, "event", new[] { "127.0.0.1", "Battery test" }));
 
             Assert.True(Host.WaitFor(() => GUI.ToolStripItemMessages.Enabled, 5));
             Assert.Contains("from 127.0.0.1: \"Battery test\"", GUI.MessagesForm.Controls[0].Text);
