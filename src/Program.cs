@@ -19,7 +19,7 @@ namespace Talmedor.ShutdownAgent
 
         #region Fields
         
-        public static UDPServer UPDServer = null;
+        public static UDPServer UDPServer = null;
 
         #endregion
 
@@ -75,13 +75,13 @@ namespace Talmedor.ShutdownAgent
 
         public static void InitializeUDPServer()
         {
-            if (UPDServer != null)
+            if (UDPServer != null)
             {
-                UPDServer.Terminate();
-                UPDServer = null;
+                UDPServer.Terminate();
+                UDPServer = null;
                 GC.Collect();
             }
-            UPDServer = new UDPServer(Settings.Port);
+            UDPServer = new UDPServer(Settings.Port);
         }
 
 

@@ -74,8 +74,8 @@ namespace Talmedor.ShutdownAgent
                 case ServiceCommands.CancelShutdownPending:
                     // Both the cancel and the notice go through the UDP server created in OnStart
                     // or on reload.
-                    Program.UPDServer.CancelShutdownPending();
-                    Program.UPDServer.SendMessages("Shutdown pending canceled by user", null);
+                    Program.UDPServer.CancelShutdownPending();
+                    Program.UDPServer.SendMessages("Shutdown pending canceled by user", null);
                     break;
             }
         }
