@@ -231,10 +231,7 @@ namespace Talmedor.ShutdownAgent
                 // Errors here, such as the service not being installed or not running, are only
                 // traced. The settings are already saved, and the dialog still hides.
                 using (ServiceController controller = new ServiceController(Program.ServiceName))
-                    // Windows accepts custom service control codes only in the range 128 to 255, so
-                    // 128 is the lowest code the service can receive as a notice that its settings
-                    // changed.
-                    controller.ExecuteCommand(128);
+                    controller.ExecuteCommand((int)ShutdownAgentService.ServiceCommands.ReloadOptions);
             }
             catch (Exception ex)
             {
