@@ -56,7 +56,6 @@ namespace Talmedor.ShutdownAgent
         {
             confirmButton.Enabled = false;
             GUI.ToolStripItemMessages.Enabled = false;
-            confirmButton.Enabled = false;
             textBox.Clear();
             this.Hide();
         }
