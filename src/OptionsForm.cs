@@ -197,8 +197,7 @@ namespace Talmedor.ShutdownAgent
             dialog.Title = "Browse";
             if (dialog.ShowDialog() == DialogResult.OK)
             {
-                object tag = (sender as Control).Tag;
-                (tag as Control).Text = dialog.FileName;
+                ((sender as Control).Tag as Control).Text = dialog.FileName;
             }
 
         }

@@ -28,8 +28,7 @@ namespace Talmedor.ShutdownAgent
             XmlSerializer serializer = new XmlSerializer(typeof(Settings));
             using (StreamReader sr = new StreamReader(fileName))
             {
-                Settings settings = serializer.Deserialize(sr) as Settings;
-                return settings;
+                return serializer.Deserialize(sr) as Settings;
             }
         }
 
