@@ -195,19 +195,19 @@ namespace Talmedor.ShutdownAgent
             int shutdownDelay = int.Parse(list[1]);
             string file;
             int beforeShutdown;
-            int iMax;
+            int repeatInterval;
             bool detachProcessLaunched = false;
             switch (message)
             {
                 case "On battery":
                     file = Program.Settings.ExecuteOnACFail;
                     beforeShutdown = Program.Settings.ExecuteOnACFailBefore;
-                    iMax = 10;
+                    repeatInterval = 10;
                     break;
                 case "Low battery":
                     file = Program.Settings.ExecuteOnLowBattery;
                     beforeShutdown = Program.Settings.ExecuteOnLowBatteryBefore;
-                    iMax = 30;
+                    repeatInterval = 30;
                     break;
                 default:
                     return;
@@ -216,7 +216,7 @@ namespace Talmedor.ShutdownAgent
             SendMessages(message, shutdownDelay.ToString());
             while (shutdownDelay > 0)
             {
-                if (shutdownDelay % iMax == 0)
+                if (shutdownDelay % repeatInterval == 0)
                 {
                     SendMessages(message, shutdownDelay.ToString());
                 }
